@@ -14,7 +14,7 @@ static class Instalador {
   // Assim o instalador é UM arquivo só e instala sem precisar de internet.
   static readonly string Dest = Path.Combine(
     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-    "Programs\\Prancheta");
+    "Programs", "Prancheta");
 
   [STAThread]
   static int Main(string[] args) {
@@ -154,11 +154,11 @@ static class Instalador {
     using (var zipStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))
     using (var zip = new ZipArchive(zipStream, ZipArchiveMode.Read)) {
       int n = 0, total = zip.Entries.Count;
-      // The trailing backslash stops a sibling such as "Prancheta2" from passing the prefix test.
-      string root = Path.GetFullPath(dest) + "\\";
+      // The trailing separator stops a sibling such as "Prancheta2" from passing the prefix test.
+      string root = Path.GetFullPath(dest) + Path.DirectorySeparatorChar;
       foreach (var entry in zip.Entries) {
         n++;
-        string target = Path.GetFullPath(Path.Combine(dest, entry.FullName.Replace('/', '\\')));
+        string target = Path.GetFullPath(Path.Combine(dest, entry.FullName.Replace('/', Path.DirectorySeparatorChar)));
         // Entries that resolve outside dest are skipped.
         if (!target.StartsWith(root, StringComparison.OrdinalIgnoreCase)) continue;
         if (entry.FullName.EndsWith("/")) Directory.CreateDirectory(target);
