@@ -106,7 +106,10 @@ public class InstaladorTests {
     Espera(() => janela.HasExited, "Return");
     string jogo = "";
     Espera(() => (jogo = Exec("pgrep", "-f", exe).StandardOutput.ReadToEnd()) != "");
-    Process.GetProcessById(int.Parse(jogo.Split('\n')[0])).Kill();
+    // Só depois que o jogo sai de vez a próxima janela recebe as teclas.
+    var morto = Process.GetProcessById(int.Parse(jogo.Split('\n')[0]));
+    morto.Kill();
+    morto.WaitForExit();
     // De novo, com a caixa desmarcada: o atalho da Área de Trabalho sai.
     janela = Start("mono", Exe);
     Exec("xdotool", "search", "--sync", "--onlyvisible", "--name", "Instalar o Prancheta", "windowfocus", "key", "space");
