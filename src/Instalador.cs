@@ -130,8 +130,8 @@ static class Instalador {
     }
   }
 
-  static void Install(string dest, bool shortcut, bool system, Action<string, int, int> Progress) {
-    Progress("Fechando o Prancheta, se estiver aberto…", 0, 1);
+  static void Install(string dest, bool shortcut, bool system, Action<string, int, int> progress) {
+    progress("Fechando o Prancheta, se estiver aberto…", 0, 1);
     int mine = Process.GetCurrentProcess().Id;
     foreach (var p in Process.GetProcessesByName("Prancheta")) {
       // The current process is skipped. Failures to kill are ignored, and each wait lasts at most
@@ -167,13 +167,13 @@ static class Instalador {
           Retry(delegate { entry.ExtractToFile(target, true); }, 20);
           // Progress is reported every 40 entries and at the last one. For example, 100 entries
           // report at 40, 80 and 100. Skipped and directory entries still count in n.
-          if (n % 40 == 0 || n == total) Progress("Copiando os arquivos do jogo… " + n + " de " + total, n, total);
+          if (n % 40 == 0 || n == total) progress("Copiando os arquivos do jogo… " + n + " de " + total, n, total);
         }
       }
     }
     // Test mode stops here.
     if (!system) return;
-    Progress("Criando os atalhos…", 1, 1);
+    progress("Criando os atalhos…", 1, 1);
     // Atalho no Menu Iniciar (Programas) — sempre
     string exe = Path.Combine(dest, "Prancheta.exe");
     Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Prancheta.lnk"), exe);
