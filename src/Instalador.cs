@@ -23,7 +23,7 @@ static class Instalador {
       try {
         // The folder is whatever follows the 7-character "/teste:" prefix. This mode creates no
         // shortcuts or uninstall entry, ignores progress and exits with 0 or 1.
-        Install(args[0].Substring(7), false, false, delegate(string a, int b, int c) {});
+        Install(args[0].Substring(7), false, false, delegate(string text, int value, int max) {});
         return 0;
       } catch (Exception e) {
         Console.Error.WriteLine(e.Message);
